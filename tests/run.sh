@@ -16,8 +16,8 @@ running() { pgrep -f "server.js|$sessions" >/dev/null; }
 # The program is gone, with no server, no browser and no profile left behind.
 clean() { within 10 ended && ! running && [ -z "$(ls -A "$sessions")" ]; }
 press_ok() { xdotool windowfocus $b key Return; }
-# An install in a copy of the output folder; $1 is what the copy's server does instead.
-copy() { rm -rf "$tmp/mrc-copy"; cp -r out "$tmp/mrc-copy"; echo "$1" > "$tmp/mrc-copy/app/desktop/server.js"; }
+# An install in a copy of the output folder whose server marks that it ran, then does $1.
+copy() { rm -rf "$tmp/mrc-copy"; cp -r out "$tmp/mrc-copy"; echo "require('fs').writeFileSync('ran', ''); $1" > "$tmp/mrc-copy/app/desktop/server.js"; }
 
 launch_then_window_closed() {
   start && shown && [ "$(xdotool getwindowname $w)" = "Conector local" ] && [ -n "$(ls -A "$sessions")" ] &&
@@ -30,16 +30,21 @@ second_copy_wakes_first() {
   app=$first && xdotool key ctrl+w && clean
 }
 older_copy_holding_lock() {
-  flock "$tmp/Local_MiveRexConnect-S-1-22-1-$(id -u).lock" sleep 20 & holder=$!
+  flock -o "$tmp/Local_MiveRexConnect-S-1-22-1-$(id -u).lock" sleep 20 & holder=$!
   sleep 0.5; start && ! within 1 box && within 5 box && press_ok && clean; local result=$?; kill $holder; return $result
 }
-incomplete_install() { copy ''; rm "$tmp/mrc-copy/node.exe"; start "$tmp/mrc-copy" && within 10 box && press_ok && clean; }
-first_line_not_loopback() { copy "console.log('http://localhost:1/' + 'x'.repeat(65)); process.stdin.resume()"; start "$tmp/mrc-copy" && within 20 box && press_ok && clean; }
+incomplete_install() {
+  copy ''; rm "$tmp/mrc-copy/node.exe"; start "$tmp/mrc-copy" && within 10 box && press_ok && clean && [ ! -e "$tmp/mrc-copy/ran" ]
+}
+first_line_not_loopback() {
+  copy "console.log('http://localhost:1/' + 'x'.repeat(65)); process.stdin.resume()"
+  start "$tmp/mrc-copy" && within 20 box && press_ok && clean && [ -e "$tmp/mrc-copy/ran" ]
+}
 
 mkdir -p "$sessions"
 for test in launch_then_window_closed server_exit_ends_session second_copy_wakes_first older_copy_holding_lock incomplete_install first_line_not_loopback; do
-  if $test; then passed=$((passed + 1)); echo "ok $test"; else failed=$((failed + 1)); echo "FAILED $test"; fi
   pkill -f "MiveRexConnect.exe|server.js|$sessions"; sleep 0.5; rm -rf "${sessions:?}"/*
+  if $test; then passed=$((passed + 1)); echo "ok $test"; else failed=$((failed + 1)); echo "FAILED $test"; fi
 done
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
