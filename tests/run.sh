@@ -31,7 +31,7 @@ second_copy_wakes_first() {
 }
 older_copy_holding_lock() {
   flock -o "$tmp/Local_MiveRexConnect-S-1-22-1-$(id -u).lock" sleep 20 & holder=$!
-  sleep 0.5; start && ! within 1 box && within 5 box && press_ok && clean; local result=$?; kill $holder; return $result
+  sleep 0.5; start && ! within 1 box && within 5 box && press_ok && clean; local result=$?; pkill -P $holder; kill $holder; return $result
 }
 incomplete_install() {
   copy ''; rm "$tmp/mrc-copy/node.exe"; start "$tmp/mrc-copy" && within 10 box && press_ok && clean && [ ! -e "$tmp/mrc-copy/ran" ]
