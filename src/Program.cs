@@ -37,9 +37,9 @@ internal static class Launcher
         IntPtr result = IntPtr.Zero;
         EnumWindows(delegate(IntPtr window, IntPtr param)
         {
-            uint value;
-            GetWindowThreadProcessId(window, out value);
-            if (value == pid && IsWindowVisible(window)) { result = window; return false; }
+            uint owner;
+            GetWindowThreadProcessId(window, out owner);
+            if (owner == pid && IsWindowVisible(window)) { result = window; return false; }
             return true;
         }, IntPtr.Zero);
         return result;
