@@ -125,7 +125,7 @@ internal static class Launcher
 
                     // Clearing the proxy sends the check straight to loopback. A non-success
                     // status makes GetResponse throw WebException, which the outer catch reports.
-                    var request = (HttpWebRequest)WebRequest.Create(address);
+                    var request = WebRequest.Create(address);
                     request.Proxy = null;
                     request.Timeout = 5000;
                     using (var response = (HttpWebResponse)request.GetResponse())
